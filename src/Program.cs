@@ -21,7 +21,7 @@ namespace Backend
                 Log.Information("Starting {ProductName} {Version}.", AppMetadata.ProductName, AppMetadata.DisplayVersion);
                 // Exit quietly when the runtime is missing; the user has already been shown a
                 // message box.
-                if (!WebView2RuntimePrerequisite.EnsurePresentOrNotifyUser())
+                if (OperatingSystem.IsWindows() && !WebView2RuntimePrerequisite.EnsurePresentOrNotifyUser())
                 {
                     Log.Warning("WebView2 runtime prerequisite check failed.");
                     return;

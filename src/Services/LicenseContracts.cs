@@ -20,3 +20,11 @@ public sealed record LicenseVerificationResult(
 {
     public bool IsValid => string.Equals(Status, "valid", StringComparison.Ordinal);
 }
+
+/// <summary>
+/// Looks up the PEM public key that verifies licences signed under a key id.
+/// </summary>
+public interface ILicensePublicKeyRegistry
+{
+    bool TryGetPublicKeyPem(string keyId, out string publicKeyPem);
+}

@@ -592,6 +592,29 @@ public sealed partial class LicenseVerifier
     }
 
     /// <summary>
+    /// Printable ASCII of at most 128 characters with no surrounding spaces, so identifiers carried
+    /// in a licence can be shown and stored as they are.
+    /// </summary>
+    private static bool IsSafeContractString(string? value)
+    {
+        if (string.IsNullOrWhiteSpace(value) || value.Length > 128 ||
+            value[0] == ' ' || value[^1] == ' ')
+        {
+            return false;
+        }
+
+        foreach (var character in value)
+        {
+            if (character < ' ' || character > '~')
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    /// <summary>
     /// Lowercase ASCII letters and digits in runs joined by single hyphens, e.g. "pro-2" passes
     /// while "-pro", "pro--x" and "Pro" fail.
     /// </summary>
