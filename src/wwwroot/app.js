@@ -33,8 +33,9 @@ function element(tag, text, className) {
 }
 
 function table(rows) {
+    if (!rows.length) return element('p', 'No rows.');
     var node = element('table');
-    var columns = rows.length && typeof rows[0] === 'object' && rows[0] !== null ? Object.keys(rows[0]) : null;
+    var columns = typeof rows[0] === 'object' && rows[0] !== null ? Object.keys(rows[0]) : null;
     var head = node.insertRow();
     (columns || ['value']).forEach(function (column) { head.appendChild(element('th', column)); });
     rows.forEach(function (row) {
