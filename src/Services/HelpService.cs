@@ -1,7 +1,7 @@
 namespace Backend.Services;
 
 /// <summary>
-/// Placeholder for the help screen's service; no message calls it yet.
+/// The type of MessageHandlerDependencies.Help; no message calls a member of it.
 /// </summary>
 public class HelpService
 {
