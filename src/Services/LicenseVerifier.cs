@@ -592,13 +592,12 @@ public sealed partial class LicenseVerifier
     }
 
     /// <summary>
-    /// Printable ASCII of at most 128 characters with no surrounding spaces, so identifiers carried
-    /// in a licence can be shown and stored as they are.
+    /// Printable ASCII with no surrounding spaces, so identifiers carried in a licence can be shown
+    /// and stored as they are.
     /// </summary>
     private static bool IsSafeContractString(string? value)
     {
-        if (string.IsNullOrWhiteSpace(value) || value.Length > 128 ||
-            value[0] == ' ' || value[^1] == ' ')
+        if (string.IsNullOrWhiteSpace(value) || value[0] == ' ' || value[^1] == ' ')
         {
             return false;
         }

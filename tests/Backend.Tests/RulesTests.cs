@@ -125,14 +125,16 @@ public class RulesTests
         app.SetUp();
         var payload = new LicensePayload(1, "L-1", "telreza", new LicenseCustomer("C-1", null!), "personal", "2026-01-01", null!,
             ["advanced-budget", "export", "smart-report"], 1);
-        var badSignature = "BH-LIC-1." + Base64Url.Encode(LicenseCanonicalJson.SerializeEnvelope(new LicenseEnvelope(
-            1, LicenseVerifier.SupportedAlgorithm, LicensePublicKeys.Production2026KeyId, payload, Base64Url.Encode(new byte[64]))));
+        string Licence(LicensePayload licence) => "BH-LIC-1." + Base64Url.Encode(LicenseCanonicalJson.SerializeEnvelope(new LicenseEnvelope(
+            1, LicenseVerifier.SupportedAlgorithm, LicensePublicKeys.Production2026KeyId, licence, Base64Url.Encode(new byte[64]))));
         var badActivation = "BH-ACT-1." + Base64Url.Encode(Encoding.UTF8.GetBytes("{\"version\":1}")) + "." + Base64Url.Encode(new byte[64]);
 
         foreach (var (key, status) in new[]
                  {
                      ("", "malformed"), ("BH-LIC-1.%%%", "malformed"), ("XX-LIC-1.e30", "malformed"),
-                     (badSignature, "invalidSignature"), (badActivation, "invalid"), ("BH-ACT-1.onlytwo", "invalid")
+                     (Licence(payload), "invalidSignature"),
+                     (Licence(payload with { LicenseId = "L-1\n" }), "invalidPayload"),
+                     (badActivation, "invalid"), ("BH-ACT-1.onlytwo", "invalid")
                  })
         {
             var result = app.Send("auth.activateLicenseKey", new { activationKey = key });
