@@ -11,16 +11,15 @@ public static class DatabaseSchemaMigrator
 {
     public static void EnsureCompatible(AppDbContext db)
     {
-        // The create script's statements, split so the ones for a single missing table can run.
-        var createStatements = db.Database.GenerateCreateScript()
-            .Split(";", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-
         foreach (var entityType in db.Model.GetEntityTypes())
         {
             var table = entityType.GetTableName()!;
             var existingColumns = ReadColumnNames(db, table);
             if (existingColumns.Count == 0)
             {
+                // The model's create script, split so the statements for this one table can run.
+                var createStatements = db.Database.GenerateCreateScript()
+                    .Split(";", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 foreach (var statement in createStatements.Where(s =>
                              s.StartsWith($"CREATE TABLE \"{table}\"", StringComparison.Ordinal) ||
                              s.Contains($" ON \"{table}\" (", StringComparison.Ordinal)))
