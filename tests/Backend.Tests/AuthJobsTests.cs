@@ -114,7 +114,7 @@ public class AuthJobsTests
         var request = app.Data("auth.getActivationRequest");
         Assert.Equal("telreza", request.GetProperty("productId").GetString());
         var code = request.GetProperty("activationRequest").GetString()!;
-        var decoded = JsonDocument.Parse(Convert.FromBase64String(code.Replace('-', '+').Replace('_', '/').PadRight((code.Length + 3) / 4 * 4, '='))).RootElement;
+        var decoded = JsonDocument.Parse(Base64Url.Decode(code)).RootElement;
         Assert.Equal(request.GetProperty("machineId").GetString(), decoded.GetProperty("machineId").GetString());
         Assert.Equal(request.GetProperty("machineId").GetString(), app.Data("auth.getActivationRequest").GetProperty("machineId").GetString());
 
