@@ -419,6 +419,7 @@ public class AuthService
         var stagedVaultPath = Path.Combine(stagingDirectory, "vault.json");
         var rollbackDatabasePath = Path.Combine(rollbackDirectory, "personal_finance.db");
         var rollbackVaultPath = Path.Combine(rollbackDirectory, "vault.json");
+        var keepRollback = false;
 
         try
         {
@@ -460,7 +461,9 @@ public class AuthService
             }
             catch
             {
+                keepRollback = true;
                 RestoreRollbackArtifacts(rollbackDatabasePath, rollbackVaultPath);
+                keepRollback = false;
                 throw;
             }
 
@@ -482,10 +485,14 @@ public class AuthService
         }
         finally
         {
-            // Staging and rollback copies are removed on every path, success included. After a
-            // successful restore the previous data is not kept anywhere.
+            // Staging and rollback copies are removed on every path, success included, unless
+            // putting the rollback copies back failed: then they are the only copy of the previous
+            // data and stay in restore-rollback.
             DeleteDirectoryIfExists(stagingDirectory);
-            DeleteDirectoryIfExists(rollbackDirectory);
+            if (!keepRollback)
+            {
+                DeleteDirectoryIfExists(rollbackDirectory);
+            }
         }
     }
 

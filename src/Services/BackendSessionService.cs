@@ -108,9 +108,9 @@ public sealed class BackendSessionService
             AppDbContext.MasterKey = null;
         }
 
-        // Seeding runs outside the lock because CreateDbContext takes _sync again and the seeding
-        // is awaited.
-        using var db = CreateDbContext();
+        // Seeding runs outside the lock because it is awaited. Its context names the demo file
+        // itself, so a switch to personal meanwhile cannot send the seed into the personal file.
+        using var db = new AppDbContext(DemoDatabasePath, null);
         return await DemoDatabaseSeeder.EnsureSeededAsync(db);
     }
 

@@ -651,30 +651,31 @@ public class ReportService
             .ToListAsync();
 
         // Outflows sum the amount sent, in this account's currency. The counterpart's name and
-        // currency are taken from the first transfer in each group.
+        // this account's currency are taken from the first transfer in each group.
         var outflows = transfers
             .Where(t => t.FromAccountId == accId)
             .GroupBy(t => t.ToAccountId)
             .ToDictionary(g => g.Key, g => new 
             { 
                 name = g.First().ToAccount.AccountName,
-                currency = g.First().ToAccount.Currency,
+                currency = g.First().FromAccount.Currency,
                 outflow = g.Sum(t => t.Amount) 
             });
 
-        // Inflows sum the converted amount when present, falling back to the amount sent.
+        // Inflows sum the converted amount when present, falling back to the amount sent; the
+        // converted amount is in this account's currency too.
         var inflows = transfers
             .Where(t => t.ToAccountId == accId)
             .GroupBy(t => t.FromAccountId)
             .ToDictionary(g => g.Key, g => new 
             { 
                 name = g.First().FromAccount.AccountName,
-                currency = g.First().FromAccount.Currency,
+                currency = g.First().ToAccount.Currency,
                 inflow = g.Sum(t => t.ConvertedAmount ?? t.Amount) 
             });
 
         var allInterlocutorIds = outflows.Keys.Union(inflows.Keys).ToList();
-        // The reported currency is the counterpart's currency. Delta is the rounded inflow minus
+        // The reported currency is this account's, the one the figures are in. Delta is the rounded inflow minus
         // the rounded outflow, so a counterpart that was only paid gives a negative delta.
         var report = allInterlocutorIds.Select(id => new
         {

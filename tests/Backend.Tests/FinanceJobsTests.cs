@@ -216,6 +216,8 @@ public class FinanceJobsTests
         Assert.Contains(statement.EnumerateArray(), op => op.GetProperty("type").GetString() == "Transfer Out");
         var interaccount = app.Data("reports.getInteraccountTurnover", new { accountId = 1, range.startDate, range.endDate });
         Assert.Equal(["Savings (EUR)", "Cash Wallet (GBP)"], Names(interaccount, "accountName"));
+        // The figures are in account 1's currency, the GBP counterpart included.
+        Assert.Equal(["EUR", "EUR"], Names(interaccount, "currency"));
 
         Assert.Equal(0, app.Data("reports.getDueLoanPayments").GetArrayLength());
         Assert.Equal(["2026-05-20"], Names(app.Data("reports.getUpcoming3DaysLoanPayments"), "dueDate"));
