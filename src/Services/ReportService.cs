@@ -675,8 +675,9 @@ public class ReportService
             });
 
         var allInterlocutorIds = outflows.Keys.Union(inflows.Keys).ToList();
-        // The reported currency is this account's, the one the figures are in. Delta is the rounded inflow minus
-        // the rounded outflow, so a counterpart that was only paid gives a negative delta.
+        // The reported currency is this account's, the one the figures are in. Delta is the
+        // rounded inflow minus the rounded outflow, so a counterpart that was only paid gives a
+        // negative delta.
         var report = allInterlocutorIds.Select(id => new
         {
             accountId = id,
