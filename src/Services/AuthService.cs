@@ -285,7 +285,7 @@ public class AuthService
             {
                 profileName = _session.ActiveProfileName,
                 isDemoProfileActive = _session.IsDemoProfileActive,
-                demoSeedProfile = "demo-seed-v5-eur-2026",
+                demoSeedProfile = DemoDatabaseSeeder.SeedVersion,
                 activeDatabasePath = _session.ActiveDatabasePath,
                 personalDatabasePath = _session.PersonalDatabasePath,
                 demoDatabasePath = _session.DemoDatabasePath,

@@ -141,7 +141,7 @@ public sealed class BackendSessionService
     {
         activeProfile = ActiveProfileName,
         isDemo = IsDemoProfileActive,
-        demoDataVersion = "demo-seed-v5-eur-2026",
+        demoDataVersion = DemoDatabaseSeeder.SeedVersion,
         activeDatabasePath = ActiveDatabasePath,
         personalDatabasePath = PersonalDatabasePath,
         demoDatabasePath = DemoDatabasePath,
