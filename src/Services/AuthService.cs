@@ -362,8 +362,8 @@ public class AuthService
 
                 // Entry names must match BackupDatabaseEntryName and BackupVaultEntryName, because
                 // ExtractAndValidateBackup looks entries up by these exact paths.
-                ZipFileExtensions.CreateEntryFromFile(archive, _session.PersonalDatabasePath, BackupDatabaseEntryName, CompressionLevel.Optimal);
-                ZipFileExtensions.CreateEntryFromFile(archive, _appPaths.VaultFilePath, BackupVaultEntryName, CompressionLevel.Optimal);
+                archive.CreateEntryFromFile(_session.PersonalDatabasePath, BackupDatabaseEntryName, CompressionLevel.Optimal);
+                archive.CreateEntryFromFile(_appPaths.VaultFilePath, BackupVaultEntryName, CompressionLevel.Optimal);
             }
 
             return new
@@ -871,8 +871,8 @@ public class AuthService
         var dbEntry = archive.GetEntry(BackupDatabaseEntryName) ?? throw new InvalidOperationException("Backup database file is missing.");
         var vaultEntry = archive.GetEntry(BackupVaultEntryName) ?? throw new InvalidOperationException("Backup vault file is missing.");
 
-        ZipFileExtensions.ExtractToFile(dbEntry, stagedDatabasePath, overwrite: true);
-        ZipFileExtensions.ExtractToFile(vaultEntry, stagedVaultPath, overwrite: true);
+        dbEntry.ExtractToFile(stagedDatabasePath, overwrite: true);
+        vaultEntry.ExtractToFile(stagedVaultPath, overwrite: true);
 
         // Empty files are rejected even when the manifest has no checksums, because the checksum
         // checks below are optional.
