@@ -57,16 +57,13 @@ public class AuthService
     
     public object GetAuthState()
     {
-        var hasSetup = File.Exists(_vaultPath);
-        var isUnlocked = _session.IsUnlocked;
-
         return new
         {
             success = true,
             data = new
             {
-                hasSetup = hasSetup,
-                isUnlocked = isUnlocked,
+                hasSetup = File.Exists(_vaultPath),
+                isUnlocked = _session.IsUnlocked,
                 profileName = _session.ActiveProfileName,
                 isDemoProfileActive = _session.IsDemoProfileActive,
                 pinRetryAfterMs = GetRetryAfterMs(),
