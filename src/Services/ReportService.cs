@@ -72,11 +72,9 @@ public class ReportService
         var plannedExpensesTotal = 0d;
         if (currentBudget != null)
         {
-            // The cast to double? makes the sum of an empty set come back as null instead of
-            // failing. That null is then turned into 0.
-            plannedExpensesTotal = (double?)await _db.BudgetExpenses
+            plannedExpensesTotal = await _db.BudgetExpenses
                 .Where(be => be.BudgetId == currentBudget.Id)
-                .SumAsync(be => be.PlannedExpensesAmount) ?? 0d;
+                .SumAsync(be => be.PlannedExpensesAmount);
         }
 
         var recurringPayments = await _db.RecurringPayments.ToListAsync();
@@ -209,11 +207,9 @@ public class ReportService
                     return null;
                 }
 
-                // The id is cast to int so these items share one anonymous type with the loan
-                // items and can be concatenated with them.
                 return new
                 {
-                    id = (int)payment.Id,
+                    id = payment.Id,
                     name = payment.Name,
                     amount = Math.Round(payment.Amount, 2),
                     currency = payment.Currency,
@@ -229,7 +225,7 @@ public class ReportService
         // can repeat across the two kinds. The "type" field tells them apart.
         var upcomingLoanPayments = loanSchedules.Select(schedule => new
         {
-            id = (int)schedule.Id,
+            id = schedule.Id,
             name = schedule.Loan.LoanName,
             amount = Math.Round(schedule.AmountDue, 2),
             currency = schedule.Loan.Currency,
@@ -246,7 +242,7 @@ public class ReportService
             .Select(income => new
             {
                 id = $"income-{income.Id}",
-                date = (string?)income.Date,
+                date = income.Date,
                 kind = "income",
                 category = income.Source.Name,
                 amount = Math.Round(income.Amount, 2),
@@ -257,7 +253,7 @@ public class ReportService
             .Concat(latestTransactions.Select(transaction => new
             {
                 id = $"transaction-{transaction.Id}",
-                date = (string?)transaction.Date,
+                date = transaction.Date,
                 kind = transaction.Type == "refund" ? "refund" : "expense",
                 category = transaction.Category.Name,
                 amount = Math.Round(Math.Abs(transaction.Amount), 2),
@@ -385,9 +381,9 @@ public class ReportService
             var plannedExpByCat = plannedExpenses.Where(x => x.BudgetId == budget?.Id);
 
             var plannedIncomesByCategory = plannedIncByCat.GroupBy(x => x.CategoryName)
-                .ToDictionary(g => g.Key, g => g.Sum(x => (double)x.PlannedIncomeAmount));
+                .ToDictionary(g => g.Key, g => g.Sum(x => x.PlannedIncomeAmount));
             var plannedExpensesByCategory = plannedExpByCat.GroupBy(x => x.CategoryName)
-                .ToDictionary(g => g.Key, g => g.Sum(x => (double)x.PlannedExpensesAmount));
+                .ToDictionary(g => g.Key, g => g.Sum(x => x.PlannedExpensesAmount));
 
             // Actual rows are assigned to a month by their parsed date. Rows with an unparseable
             // date appear in no month.
@@ -609,7 +605,7 @@ public class ReportService
         {
             date = t.Date,
             type = "Transfer In",
-            amount = (double)(t.ConvertedAmount ?? t.Amount),
+            amount = t.ConvertedAmount ?? t.Amount,
             note = "From " + t.FromAccount.AccountName + (t.ConversionRate != 1 ? $" (converted from {t.Amount}, rate {t.ConversionRate})" : "")
         }));
 
@@ -674,18 +670,18 @@ public class ReportService
                 inflow = g.Sum(t => t.ConvertedAmount ?? t.Amount) 
             });
 
-        var allInterlocutorIds = outflows.Keys.Union(inflows.Keys).ToList();
+        var allCounterpartIds = outflows.Keys.Union(inflows.Keys).ToList();
         // The reported currency is this account's, the one the figures are in. Delta is the
         // rounded inflow minus the rounded outflow, so a counterpart that was only paid gives a
         // negative delta.
-        var report = allInterlocutorIds.Select(id => new
+        var report = allCounterpartIds.Select(id => new
         {
             accountId = id,
             accountName = outflows.ContainsKey(id) ? outflows[id].name : inflows[id].name,
             currency = outflows.ContainsKey(id) ? outflows[id].currency : inflows[id].currency,
-            outflow = outflows.ContainsKey(id) ? Math.Round((double)outflows[id].outflow) : 0,
-            inflow = inflows.ContainsKey(id) ? Math.Round((double)inflows[id].inflow) : 0,
-            delta = (inflows.ContainsKey(id) ? Math.Round((double)inflows[id].inflow) : 0) - (outflows.ContainsKey(id) ? Math.Round((double)outflows[id].outflow) : 0)
+            outflow = outflows.ContainsKey(id) ? Math.Round(outflows[id].outflow) : 0,
+            inflow = inflows.ContainsKey(id) ? Math.Round(inflows[id].inflow) : 0,
+            delta = (inflows.ContainsKey(id) ? Math.Round(inflows[id].inflow) : 0) - (outflows.ContainsKey(id) ? Math.Round(outflows[id].outflow) : 0)
         }).ToList();
 
         return new { success = true, data = report };
