@@ -1,5 +1,4 @@
 using Backend.Infrastructure;
-using Microsoft.Win32;
 using Photino.NET;
 using Serilog;
 using SQLitePCL;

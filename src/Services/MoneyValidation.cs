@@ -1,9 +1,3 @@
-using System.Buffers.Binary;
-using System.Security.Cryptography;
-using Backend.Data;
-using Backend.Models;
-using Microsoft.Win32;
-
 namespace Backend.Services;
 
 /// <summary>
