@@ -24,7 +24,7 @@ public class RecurringPaymentService
         _clock = clock ?? SystemClock.Instance;
     }
 
-    // 1. Get all recurring payments
+    // Get all recurring payments
     public async Task<object> GetAllAsync()
     {
         var payments = await _db.RecurringPayments
@@ -55,7 +55,7 @@ public class RecurringPaymentService
         return new { success = true, data = response };
     }
 
-    // 2. Add new recurring payment, with account and category given by name
+    // Add new recurring payment, with account and category given by name
     public async Task<object> AddAsync(JsonElement data)
     {
         // Extract account/category names from the JSON
@@ -117,7 +117,7 @@ public class RecurringPaymentService
         return new { success = true, message = "Recurring payment added." };
     }
 
-    // 3. Delete recurring payment
+    // Delete recurring payment
     public async Task<object> DeleteAsync(JsonElement data)
     {
         var id = data.GetProperty("id").GetInt32();
@@ -134,7 +134,7 @@ public class RecurringPaymentService
         return new { success = true, message = $"Payment ID {id} deleted." };
     }
 
-    // 4. Get payments due now (today, or earlier this year for yearly payments)
+    // Get payments due now (today, or earlier this year for yearly payments)
     public async Task<object> GetDueAsync()
     {
         var today = _clock.Today;
@@ -179,7 +179,7 @@ public class RecurringPaymentService
         return new { success = true, data = result };
     }
 
-    // 5. Get upcoming payments (next 3 days)
+    // Get upcoming payments (next 3 days)
     public async Task<object> GetUpcoming3DaysAsync()
     {
         var today = _clock.Today;
